@@ -1,0 +1,69 @@
+using System.Windows.Forms;
+using System.Threading;
+using Elderix.SystemSearch.Utility;
+
+namespace Elderix.SystemSearch
+{
+    public sealed class SplashScreen
+    {
+        private static frmSplash splash = null;
+
+        private static bool _updatesAreRunning;
+
+        public static bool isActive { get; private set; }
+
+        public static void ShowSplashScreen(string currentVersion)
+        {
+            Thread th = new Thread(new ParameterizedThreadStart(SpawnSplash));
+            th.IsBackground = true;
+            th.Name = "SpawnSplashThread";
+            th.Start(currentVersion);
+        }
+
+        /// <summary>
+        /// Update process not finished ?
+        /// </summary>
+        public static bool updatesAreRunning
+        {
+            get
+            {
+                if (splash == null)
+                {
+                    return false;
+                }
+                else
+                {
+                    return _updatesAreRunning;
+                }
+            }
+            set
+            {
+                _updatesAreRunning = value;
+            }
+        }
+
+        /// <summary>
+        /// Update closing for simple exit
+        /// </summary>
+        /// <param name="updateOnClose"></param>
+        public static void closeSplashScreen(bool updateOnClose)
+        {
+            if (updateOnClose)
+                isActive = false;
+            if (splash != null)
+                splash.ISClosing = true;
+            Log.debug("Splash Screen is closing....");
+        }       
+
+        private static void SpawnSplash(object currentSoftware)
+        {
+            SplashScreen.isActive = true;
+            splash = new frmSplash();
+            splash.resetTimerForDetection(currentSoftware);
+            splash.Focus();
+            splash.ShowDialog();
+            splash.Dispose();
+            Log.info("Splash Screen destroyed.");
+        }
+    }
+}
