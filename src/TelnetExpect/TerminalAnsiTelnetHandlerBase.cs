@@ -26,8 +26,8 @@ namespace TelnetExpect
         // for the subnegotiation
         protected override void HandleSubNegotiation(byte[] data)
         {
-            // Read starts a subnegotiation only after SB, but an IAC SB IAC SE with no payload
-            // gives an empty array and this index throws.
+            if (data.Length == 0)
+                return;
             byte code = data[0]; // known existence >0
             TelnetOption theOption = (TelnetOption)code;
             if (theOption == TelnetOption.TerminalType)
