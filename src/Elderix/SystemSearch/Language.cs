@@ -8,8 +8,6 @@ namespace Elderix.SystemSearch
 	using Elderix.SystemSearch.Properties;
 	using Elderix.SystemSearch.Utility;
 	
-	using Configuration = Elderix.SystemSearch.Configuration;
-	
 	public class Language
 	{
 		private	readonly	String	DEFAULT_LANGUAGE = "en";
