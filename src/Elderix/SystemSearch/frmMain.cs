@@ -76,6 +76,8 @@ namespace Elderix.SystemSearch
 			if	( Language.Instance.setUiLanguage(((ToolStripMenuItem) sender).Text) == true )
 			{
 				Language.Instance.localize(this);
+				// Mono's grid does not repaint its headers when their text changes
+				this.grdPackages.Invalidate();
 			}
 		}
 	}
