@@ -8,13 +8,18 @@ namespace Elderix.SystemSearch
     {
         private static frmSplash splash = null;
 
+        private static Thread th;
+
         private static bool _updatesAreRunning;
 
         public static bool isActive { get; private set; }
 
         public static void ShowSplashScreen(string currentVersion)
         {
-            Thread th = new Thread(new ParameterizedThreadStart(SpawnSplash));
+            // Set before the thread starts, so that a closeSplashScreen that comes before the
+            // form exists still closes it.
+            SplashScreen.isActive = true;
+            th = new Thread(new ParameterizedThreadStart(SpawnSplash));
             th.IsBackground = true;
             th.Name = "SpawnSplashThread";
             th.Start(currentVersion);
@@ -53,11 +58,13 @@ namespace Elderix.SystemSearch
             if (splash != null)
                 splash.ISClosing = true;
             Log.debug("Splash Screen is closing....");
+            // The splash thread must be done before the caller builds its next form: Mono's
+            // drawing is not safe on two UI threads at once.
+            th.Join();
         }       
 
         private static void SpawnSplash(object currentSoftware)
         {
-            SplashScreen.isActive = true;
             splash = new frmSplash();
             splash.resetTimerForDetection(currentSoftware);
             splash.Focus();

@@ -14,7 +14,8 @@ namespace Elderix.SystemSearch
 		private	Timer	myTimer;
 		
 		/// <summary>
-		/// Set by SplashScreen from the starting thread; the timer then closes the form
+		/// Set by SplashScreen from the starting thread; the timer then closes the form, as it
+		/// does once SplashScreen is no longer active
 		/// </summary>
 		public	volatile	bool	ISClosing;
 		
@@ -63,7 +64,7 @@ namespace Elderix.SystemSearch
 		
 		private void	myTimer_Tick(object sender, EventArgs e)
 		{
-			if	( this.ISClosing == true )
+			if	( this.ISClosing == true || SplashScreen.isActive == false )
 			{
 				this.myTimer.Stop();
 				this.Close();
