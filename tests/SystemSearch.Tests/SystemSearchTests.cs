@@ -147,6 +147,8 @@ namespace Elderix.SystemSearch.Tests
 		public void ConnectReadsThePackListElseReturnsFalse()
 		{
 			Assert.Equal(new[] { "Deutsch", "Français" }, WithSettings.create("SearchServer", "ftp://127.0.0.1:2121/").packages());
+			// A list that breaks off
+			Assert.Null(WithSettings.create("SearchServer", "ftp://127.0.0.1:2121/broken/").packages());
 			// Nothing listens on port 1.
 			Assert.Null(WithSettings.create("SearchServer", "ftp://127.0.0.1:1/").packages());
 		}

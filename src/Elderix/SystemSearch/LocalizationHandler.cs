@@ -64,6 +64,7 @@ namespace Elderix.SystemSearch
                 catch (Exception ex)
                 {
                     Log.warn("Exception caught=" + ex.ToString());
+                    throw;
                 }
             }
         }
