@@ -35,7 +35,7 @@ namespace Elderix.SystemSearch
                 Log.warn("Exception caught=" + ex.ToString());
                 return false;
             }
-            if (myDataTable.Rows.Count >= 0)
+            if (myDataTable.Rows.Count > 0)
                 return true;
             else
                 return false;
