@@ -93,6 +93,7 @@ namespace Elderix.SystemSearch
 						Log.warn("Exception caught-" + ex.ToString());
 					}
 				}
+				key.Close();
 			}
 			catch ( Exception ex)
 			{
