@@ -296,7 +296,15 @@ namespace TelnetExpect
             }
 
             TcpClient cli = new TcpClient(address.AddressFamily);
-            cli.Connect(address, DefaultPort);
+            try
+            {
+                cli.Connect(address, DefaultPort);
+            }
+            catch
+            {
+                cli.Close();
+                throw;
+            }
             return Connect(cli);
         }
 
