@@ -85,7 +85,7 @@ namespace TelnetExpect
             byte[] naws = new byte[5];
             // Option code for the size payload: code, width as 2 octets, height as 2 octets, five
             // octets in all.
-            naws[0] = (byte)31;
+            naws[0] = (byte)TelnetOption.NegotiateAboutWindowSize;
             int winW, winH;
             this.GetWindowSize(out winW, out winH);
 
