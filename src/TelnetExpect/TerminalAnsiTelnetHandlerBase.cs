@@ -72,7 +72,7 @@ namespace TelnetExpect
             // DO.
             if (local && option == TelnetOption.NegotiateAboutWindowSize)
             {
-                // 1. SEND TELNET-NEGOTIATED SIZE
+                // SEND TELNET-NEGOTIATED SIZE
                 if (newState && !already)
                 {
                     SendNawsValue();                    
