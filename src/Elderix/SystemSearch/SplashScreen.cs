@@ -63,10 +63,10 @@ namespace Elderix.SystemSearch
             th.Join();
         }       
 
-        private static void SpawnSplash(object currentSoftware)
+        private static void SpawnSplash(object currentVersion)
         {
             splash = new frmSplash();
-            splash.resetTimerForDetection(currentSoftware);
+            splash.resetTimerForDetection(currentVersion);
             splash.Focus();
             splash.ShowDialog();
             splash.Dispose();
