@@ -13,7 +13,7 @@ namespace Elderix.SystemSearch
 		private	readonly	String	DEFAULT_LANGUAGE = "en";
 		private Dictionary<String,String> myStringTable;
 		private static Dictionary<String,String> ourLanguages;
-		private String myCurrentlLanguage;
+		private String myCurrentLanguage;
 		
 		/// <summary>
 		/// Access the one and only language indexer
@@ -52,7 +52,7 @@ namespace Elderix.SystemSearch
 		private Language()
 		{
 			myStringTable 		=	new Dictionary<string, string>();
-			myCurrentlLanguage	=	DEFAULT_LANGUAGE;
+			myCurrentLanguage	=	DEFAULT_LANGUAGE;
 		}
 		
 		public void	init()
@@ -80,16 +80,16 @@ namespace Elderix.SystemSearch
 					try
 					{
 						language	=	(string) key.GetValue("Language",language);
-						this.myCurrentlLanguage	=	language;
+						this.myCurrentLanguage	=	language;
 					
-						if	( Language.ourLanguages.ContainsKey(this.myCurrentlLanguage) == false )
+						if	( Language.ourLanguages.ContainsKey(this.myCurrentLanguage) == false )
 						{
-							this.myCurrentlLanguage	=	this.DEFAULT_LANGUAGE;
+							this.myCurrentLanguage	=	this.DEFAULT_LANGUAGE;
 						}
 					}
 					catch ( Exception ex)
 					{
-						this.myCurrentlLanguage	=	this.DEFAULT_LANGUAGE;
+						this.myCurrentLanguage	=	this.DEFAULT_LANGUAGE;
 						Log.warn("Exception caught-" + ex.ToString());
 					}
 				}
@@ -122,7 +122,7 @@ namespace Elderix.SystemSearch
 				{
 					if ( entry.Value.Equals(language) == true )
 					{
-						this.myCurrentlLanguage	=	entry.Key;
+						this.myCurrentLanguage	=	entry.Key;
 						this.loadStringsFromResource(entry.Key);
 						
 						try
@@ -162,7 +162,7 @@ namespace Elderix.SystemSearch
 				if	(Language.ourLanguages.ContainsValue(language))
 				{
 					// Compares display names, so "Deutsch" matches while the current code is "de".
-					return	Language.ourLanguages[this.myCurrentlLanguage].Equals(language);
+					return	Language.ourLanguages[this.myCurrentLanguage].Equals(language);
 				}
 			}
 			catch	(Exception e)
@@ -188,42 +188,42 @@ namespace Elderix.SystemSearch
         private void loadStringsFromResource(String locale)
         {
 			// Any code other than the seven listed, including "en", leaves the English master text
-			// selected and myCurrentlLanguage unchanged.
+			// selected and myCurrentLanguage unchanged.
 			String items	=	Elderix.SystemSearch.Properties.Resources.StringMaster;
 			
 			if ( locale.Equals("de") == true )
 			{
-				this.myCurrentlLanguage	=	"de";
+				this.myCurrentLanguage	=	"de";
 				items	=	Elderix.SystemSearch.Properties.Resources.StringMaster_de;
 			}
 			else if ( locale.Equals("fr") == true )
 			{
-				this.myCurrentlLanguage	=	"fr";
+				this.myCurrentLanguage	=	"fr";
 				items	=	Elderix.SystemSearch.Properties.Resources.StringMaster_fr;
 			}
 			else if ( locale.Equals("it") == true )
 			{
-				this.myCurrentlLanguage	=	"it";
+				this.myCurrentLanguage	=	"it";
 				items	=	Elderix.SystemSearch.Properties.Resources.StringMaster_it;
 			}
 			else if ( locale.Equals("es") == true )
 			{
-				this.myCurrentlLanguage	=	"es";
+				this.myCurrentLanguage	=	"es";
 				items	=	Elderix.SystemSearch.Properties.Resources.StringMaster_es;
 			}
 			else if ( locale.Equals("pt") == true )
 			{
-				this.myCurrentlLanguage	=	"pt";
+				this.myCurrentLanguage	=	"pt";
 				items	=	Elderix.SystemSearch.Properties.Resources.StringMaster_pt;
 			}
 			else if ( locale.Equals("nl") == true )
 			{
-				this.myCurrentlLanguage	=	"nl";
+				this.myCurrentLanguage	=	"nl";
 				items	=	Elderix.SystemSearch.Properties.Resources.StringMaster_nl;
 			}
 			else if ( locale.Equals("ru") == true )
 			{
-				this.myCurrentlLanguage	=	"ru";
+				this.myCurrentLanguage	=	"ru";
 				items	=	Elderix.SystemSearch.Properties.Resources.StringMaster_ru;
 			}
 
