@@ -178,8 +178,7 @@ namespace Elderix.SystemSearch
             {
                 using (var reader = new StreamReader(stream))
                 {
-                    var result = reader.ReadToEnd();
-                    return result;
+                    return reader.ReadToEnd();
                 }
             }
 		}
